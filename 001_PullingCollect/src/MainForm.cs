@@ -71,8 +71,10 @@ namespace PullingCollect
 			if (Interlocked.Exchange(ref isUpdatingPorts, 1) != 0) { return; }
 			try
 			{
-				portCollection.SearchAndUpdatePorts();
+				// Silent ports are checked first: a port opened by this scan gets a whole interval
+				// for its reader to start and stamp its first read time.
 				portCollection.ClosePortsBlockedForTooLong();
+				portCollection.SearchAndUpdatePorts();
 			}
 			catch (Exception ex)
 			{

@@ -45,7 +45,7 @@ namespace PullingCollect
 		/// <summary>
 		/// Sends the saved reports in the background; each sent report is deleted.
 		/// </summary>
-		internal static Task BeginSendUnsentReports() => Task.Run(() =>
+		internal static void BeginSendUnsentReports() => Task.Run(() =>
 		{
 			if (!Directory.Exists(UnsentReportsDirPath)) { return; }
 			foreach (var reportPath in Directory.GetFiles(UnsentReportsDirPath, "*.txt"))

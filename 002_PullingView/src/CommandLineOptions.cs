@@ -1,7 +1,7 @@
 using System;
 using CommandLine;
 using CommandLine.Text;
-using Fakopp.Log;
+using Zennorio.Log;
 using System.Linq;
 
 namespace PullingView

@@ -1,8 +1,11 @@
-using Fakopp.Log;
+using PullingCollect;
+using Zennorio.Log;
+using Zennorio.WinForms.Utils;
 using System;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
+using static PullingCollect.PullingErrorReport;
 
 namespace PullingView
 {

@@ -10,7 +10,7 @@ using ZennorioPaintControlLib.EN1991;
 using Zennorio.Updater2;
 using Zennorio.Utils;
 using RinstrumSerial.ZennorioPullForceUtils;
-using InterProcessComm;
+using static PullingView.InterProcessComm;
 using System.Diagnostics;
 using ZedGraph;
 using System.Drawing;

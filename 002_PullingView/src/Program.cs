@@ -1,6 +1,6 @@
-using Fakopp.Utils;
-using Fakopp.WinForms.Utils;
-using Fakopp.Log;
+using Zennorio.Utils;
+using Zennorio.WinForms.Utils;
+using Zennorio.Log;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -9,9 +9,8 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
-using InterProcessComm;
+using static PullingView.InterProcessComm;
 using CommandLine;
-using PullingView.Properties;
 
 namespace PullingView
 {
