@@ -1,8 +1,9 @@
 // Stand-in for the XDMessaging library (messages between the processes of one machine): not
 // served, so a small replacement with the members that the programs call. A message is a file in
-// a folder of the channel under the temp folder; a listener polls the folders of its channels,
-// takes each new file in the order sent and deletes it. In HighPerformanceUI mode the listener
-// raises MessageReceived on the thread that made it (through its SynchronizationContext).
+// a folder of the channel under the temp folder; every listener polls the folders of its channels
+// and raises each file that is new to it, in the order sent (a broadcast); the sender deletes the
+// messages older than a minute. In HighPerformanceUI mode the listener raises MessageReceived on
+// the thread that made it (through its SynchronizationContext).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -53,6 +54,10 @@ namespace XDMessaging
             {
                 var dirPath = ChannelDirPath(channelName);
                 Directory.CreateDirectory(dirPath);
+                foreach (var oldPath in Directory.GetFiles(dirPath, "*.msg").Where(path => File.GetLastWriteTimeUtc(path) < DateTime.UtcNow.AddMinutes(-1)))
+                {
+                    File.Delete(oldPath);
+                }
                 var name = $"{DateTime.UtcNow.Ticks:D20}_{Guid.NewGuid():N}";
                 var tmpPath = Path.Combine(dirPath, name + ".tmp");
                 File.WriteAllText(tmpPath, message);
@@ -96,18 +101,8 @@ namespace XDMessaging
                     {
                         foreach (var path in Directory.GetFiles(ChannelDirPath(channel.Key), "*.msg").OrderBy(p => p, StringComparer.Ordinal))
                         {
-                            if (channel.Value.Contains(path)) { continue; }
-                            string message;
-                            try
-                            {
-                                message = File.ReadAllText(path);
-                                File.Delete(path);
-                            }
-                            catch (IOException)
-                            {
-                                // Taken by another listener of the channel.
-                                continue;
-                            }
+                            if (!channel.Value.Add(path)) { continue; }
+                            var message = File.ReadAllText(path);
 
                             var args = new XDMessageEventArgs(new DataGram(channel.Key, message));
                             if (context != null) { context.Post(_ => MessageReceived?.Invoke(this, args), null); }
@@ -117,7 +112,7 @@ namespace XDMessaging
                 }
                 catch (Exception)
                 {
-                    // A folder that vanished is made again at the next registration; polling goes on.
+                    // A message deleted while it was read is gone for this listener too; polling goes on.
                 }
                 finally
                 {
