@@ -71,10 +71,8 @@ namespace PullingCollect
 			if (Interlocked.Exchange(ref isUpdatingPorts, 1) != 0) { return; }
 			try
 			{
-				// Silent ports are checked first: a port opened by this scan gets a whole interval
-				// for its reader to start and stamp its first read time.
-				portCollection.ClosePortsBlockedForTooLong();
 				portCollection.SearchAndUpdatePorts();
+				portCollection.ClosePortsBlockedForTooLong();
 			}
 			catch (Exception ex)
 			{

@@ -486,8 +486,9 @@ namespace PullingCollect
 
 			internal void HandleSuccessfulPortOpen(SerialPort sp)
 			{
-				// Store time we opened it.
+				// Store time we opened it; the silence check counts from here until the first read.
 				SetLastOpenOrCloseTime();
+				LastDataReceivedTime = LastOpenOrCloseTime;
 
 				// Special case not to mess up the port reader for the bluetooth connection.
 				if (IsLineScale3SerialPort)

@@ -13,7 +13,6 @@ namespace PullingCollect
 		{
 			[DefaultLanguage] = new Dictionary<string, string>
 			{
-				["MainForm"] = "Zennorio Pulling-test Viewer",
 				["aboutToolStripMenuItem"] = "About...",
 				["saveProjectChanges_MsgBoxText"] = "Do you want to save the changes of \"{0}\"?",
 				["saveProjectChanges_MsgBoxTitle"] = "Unsaved changes",

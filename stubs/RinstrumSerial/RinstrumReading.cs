@@ -1,6 +1,6 @@
 // Stand-in for the maker's Rinstrum indicator library (RinstrumSerial): not served, so a small
-// replacement with what the programs call: the decoding of the indicator's raw text, a sign, a
-// number and a unit, e.g. "S+  0012.34kg" or "-  1.25 kN".
+// replacement with what the programs call: the decoding of the indicator's raw text, a sign and a
+// number before the unit, e.g. "S+  0012.34kg" or "-  1.25 kN".
 using System.Globalization;
 using System.Text.RegularExpressions;
 
@@ -8,23 +8,17 @@ namespace RinstrumSerial
 {
     public readonly struct RinstrumReading
     {
-        private static readonly Regex RawTextRegex = new Regex(@"(?<sign>[+-])?\s*(?<number>\d+(?:\.\d*)?|\.\d+)\s*(?<unit>[A-Za-z]*)", RegexOptions.Compiled);
+        private static readonly Regex RawTextRegex = new Regex(@"(?<sign>[+-])?\s*(?<number>\d+(?:\.\d*)?|\.\d+)", RegexOptions.Compiled);
 
-        public RinstrumReading(double value, string unit)
+        public RinstrumReading(double value)
         {
             Value = value;
-            Unit = unit;
         }
 
         /// <summary>
         /// The signed number of the text.
         /// </summary>
         public double Value { get; }
-
-        /// <summary>
-        /// The unit text after the number, empty when the text has none.
-        /// </summary>
-        public string Unit { get; }
 
         public static bool TryParse(string raw, out RinstrumReading reading)
         {
@@ -36,7 +30,7 @@ namespace RinstrumSerial
             }
 
             var number = double.Parse(match.Groups["number"].Value, CultureInfo.InvariantCulture);
-            reading = new RinstrumReading(match.Groups["sign"].Value == "-" ? -number : number, match.Groups["unit"].Value);
+            reading = new RinstrumReading(match.Groups["sign"].Value == "-" ? -number : number);
             return true;
         }
     }

@@ -36,7 +36,6 @@ namespace RinstrumSerial.ZennorioPullForceUtils
 
     public static class CalcUtil
     {
-        private const double StandardGravity = 9.80665;
         private const double PhiAtFmaxDeg = 2.5;
         private const double Exponent = 2.5;
 
@@ -56,7 +55,7 @@ namespace RinstrumSerial.ZennorioPullForceUtils
         public static double FitFmax(IEnumerable<ForceInclino> samples, double fitStart)
         {
             var points = samples
-                .Select(s => (g: Math.Pow(s.ForceKg * StandardGravity - fitStart, Exponent), phi: (double)s.InclinoDeg))
+                .Select(s => (g: Math.Pow(PullingView.Util.KgToN(s.ForceKg) - fitStart, Exponent), phi: (double)s.InclinoDeg))
                 .Where(p => !double.IsNaN(p.g) && p.g > 0)
                 .ToList();
             var u = points.Sum(p => p.phi * p.g) / (PhiAtFmaxDeg * points.Sum(p => p.g * p.g));

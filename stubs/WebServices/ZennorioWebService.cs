@@ -7,7 +7,7 @@ namespace Zennorio.WebServices
 {
     public static class ZennorioWebService
     {
-        public static readonly string ReceivedDirPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZennorioWebService");
+        private static readonly string ReceivedDirPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZennorioWebService");
 
         public static void SendErrorReport(string reportName, string reportText)
         {

@@ -51,8 +51,6 @@ namespace Zennorio.Utils
         public override bool Equals(object obj) => obj is SerialPortInfo other && Equals(other);
 
         public override int GetHashCode() => StringComparer.OrdinalIgnoreCase.GetHashCode(PortName ?? string.Empty);
-
-        public override string ToString() => PortName;
     }
 
     public class BluetoothSerialPortInfo
