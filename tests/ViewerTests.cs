@@ -44,14 +44,16 @@ namespace PullingTests
         }
 
         /// <summary>
-        /// Answers the next modal dialog; returns the texts of the dialogs answered.
+        /// Answers the next modal dialog (within the seconds given); returns the texts of the dialogs answered.
         /// </summary>
-        private static System.Collections.Generic.List<string> AnswerDialogs(DialogResult answer)
+        private static System.Collections.Generic.List<string> AnswerDialogs(DialogResult answer, double withinSeconds = double.PositiveInfinity)
         {
             var texts = new System.Collections.Generic.List<string>();
             var timer = new Timer { Interval = 200 };
+            var elapsed = System.Diagnostics.Stopwatch.StartNew();
             timer.Tick += (s, e) =>
             {
+                if (elapsed.Elapsed.TotalSeconds > withinSeconds) { timer.Stop(); }
                 foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
                 {
                     texts.Add(string.Join("|", new[] { dialog.Text }.Concat(dialog.Controls.Cast<Control>().Select(c => c.Text))));
@@ -165,6 +167,43 @@ namespace PullingTests
             finally
             {
                 restarted.Close();
+            }
+        }
+
+        [Fact]
+        public void FailedOpenAtStartKeepsUploadsAndReopeningTheOpenProjectIsNoError()
+        {
+            var brokenPath = Path.Combine(Path.GetTempPath(), $"broken_{Guid.NewGuid():N}.json");
+            File.WriteAllText(brokenPath, "{\"name\": \"broken");
+            var optionsField = typeof(view::PullingView.Program).GetField("<CmdLineOptions>k__BackingField", BindingFlags.Static | BindingFlags.NonPublic);
+            var options = optionsField.GetValue(null);
+            optionsField.SetValue(null, new view::PullingView.CommandLineOptions { ProjectFile = brokenPath });
+            var reported = AnswerDialogs(DialogResult.OK);
+            var path = CopySample();
+            ViewerForm form;
+            try
+            {
+                form = StartAndOpen(path);
+            }
+            finally
+            {
+                optionsField.SetValue(null, options);
+            }
+            try
+            {
+                Assert.Single(reported);
+                var reopenDialogs = AnswerDialogs(DialogResult.OK, withinSeconds: 3);
+                new ViewerIpc.Sender(ViewerIpc.ViewerIpcId).Send(path);
+                Assert.False(Wait.Until(() => reopenDialogs.Count > 0, TimeSpan.FromSeconds(4)));
+                Assert.Equal(path, form.document.FilePath);
+
+                Get<Button>(form, "btSave").PerformClick();
+                var uploadPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZennorioWebService", "uploads", Path.GetFileName(path));
+                Assert.True(Wait.Until(() => File.Exists(uploadPath), TimeSpan.FromSeconds(10)));
+            }
+            finally
+            {
+                form.Close();
             }
         }
 

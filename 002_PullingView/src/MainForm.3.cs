@@ -295,6 +295,9 @@ namespace PullingView
                 Activate();
             }
 
+            // The open project holds its file locked: opening it again only brings it to front.
+            if (HasOpenedProjectFile && string.Equals(Path.GetFullPath(filePath), document.FilePath, StringComparison.OrdinalIgnoreCase)) { return; }
+
             ShowUnsavedChangesDialogIfNecessary(out var dialogCancelled);
             if (dialogCancelled) { return; }
 

@@ -138,7 +138,16 @@ public partial class MainForm : Form
             var filePath = Program.CmdLineOptions?.ProjectFile;
             if (File.Exists(filePath))
             {
-                await doOpenAsync(filePath);
+                // A project that cannot be opened is reported here, so the rest of the loading
+                // (the upload queue among it) still runs.
+                try
+                {
+                    await doOpenAsync(filePath);
+                }
+                catch (Exception ex)
+                {
+                    HandleException(ex);
+                }
             }
 
             btOpen.Focus();
