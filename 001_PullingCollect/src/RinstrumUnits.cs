@@ -1,4 +1,5 @@
 using RinstrumSerial;
+using static PullingView.Util;
 
 namespace PullingCollect
 {
@@ -16,8 +17,6 @@ namespace PullingCollect
 			lb,
 		}
 
-		private const float StandardGravity = 9.80665f;
-
 		/// <summary>
 		/// The force of the raw indicator text in kg, the number multiplied by FMUL first; NaN when
 		/// the text holds no number.
@@ -31,8 +30,8 @@ namespace PullingCollect
 			{
 				case Units.kg: return value;
 				case Units.t: return value * 1000f;
-				case Units.N: return value / StandardGravity;
-				case Units.kN: return value * 1000f / StandardGravity;
+				case Units.N: return value / (float)KgToN(1);
+				case Units.kN: return value * 1000f / (float)KgToN(1);
 				case Units.lb: return value * 0.45359237f;
 				default: return float.NaN;
 			}

@@ -61,7 +61,7 @@ namespace PullingView.ProjectUpload
         internal static void Enqueue(string projectFilePath) => queue?.TryAdd(projectFilePath);
 
         /// <summary>
-        /// Stops taking projects; the one being uploaded is finished.
+        /// Takes no more projects; those already queued are still uploaded while the program runs.
         /// </summary>
         internal static void Abort() => queue?.CompleteAdding();
 
