@@ -102,6 +102,8 @@ namespace PullingCollect
 			}
 			catch (Exception ex)
 			{
+				// Nothing takes the queue any more: no more bytes are queued.
+				pending.CompleteAdding();
 				MainForm.AddLog($"Recording failed: {ex.Message}", ex);
 			}
 		}

@@ -155,9 +155,18 @@ namespace PullingCollect
 			/// </summary>
 			internal static void BeginWrite(string portName, byte[] buffer, int offset, int count, DateTime utcTime)
 			{
+				if (pending.IsAddingCompleted) { return; }
+
 				var copy = new byte[count];
 				Buffer.BlockCopy(buffer, offset, copy, 0, count);
-				pending.Add((portName, utcTime, copy));
+				try
+				{
+					pending.Add((portName, utcTime, copy));
+				}
+				catch (InvalidOperationException)
+				{
+					// The writing failed in the meantime.
+				}
 			}
 
 			private static void WriteAll()
@@ -176,6 +185,8 @@ namespace PullingCollect
 				}
 				catch (Exception ex)
 				{
+					// Nothing takes the queue any more: no more bytes are queued.
+					pending.CompleteAdding();
 					FLog.Error("Failed to write the raw serial data!", ex);
 				}
 			}
