@@ -102,7 +102,7 @@ namespace Zennorio.WinForms.Utils
 
         public string Filter { get => dialog.Filter; set => dialog.Filter = value; }
 
-        public string FileName { get => dialog.FileName; set => dialog.FileName = value; }
+        public string FileName => dialog.FileName;
 
         public DialogResult ShowDialog(IWin32Window owner)
         {
