@@ -6,6 +6,7 @@ using System.IO;
 using System.Threading;
 using System.Windows.Forms;
 using static PullingCollect.PullingErrorReport;
+using static PullingView.InterProcessComm;
 
 namespace PullingView
 {
@@ -40,9 +41,9 @@ namespace PullingView
                 // Completes the pending recording path request with the text after the colon; the
                 // exchange clears the field first, so only one reply completes it and later
                 // replies are ignored.
-                if (message?.StartsWith("?get_collector_recording_path:", StringComparison.Ordinal) ?? false)
+                if (message?.StartsWith(GetCurrentCollectorRecordingPathCommand + ":", StringComparison.Ordinal) ?? false)
                     Interlocked.Exchange(ref collectorRecordingPathCommand, null)?
-                        .TrySetResult(message.Substring("?get_collector_recording_path".Length + 1));
+                        .TrySetResult(message.Substring(GetCurrentCollectorRecordingPathCommand.Length + 1));
                 else if (File.Exists(message))
                 {
                     // Closes any open file dialog first so the file passed by the second launch

@@ -67,7 +67,7 @@ namespace PullingView
                     {
                         // The channel name must match the receiver in the running instance, or the
                         // file is never opened.
-                        var sender = new Sender("fakopp_pullingview_6430df6874f84e2aa866a8588dfc9256");
+                        var sender = new Sender(ViewerIpcId);
                         // The running instance has a working folder of its own: the path goes
                         // as a full path.
                         sender.Send(Path.GetFullPath(filePath));
