@@ -21,10 +21,9 @@ namespace PullingCollect
 		{
 			CommandLineOptions opt = null;
 			Error[] err = null;
-			var args_raw = Environment.GetCommandLineArgs();
 			// Element 0 of GetCommandLineArgs is the executable path, not an option, so it is
 			// skipped before parsing.
-			var args = args_raw.Skip(1);
+			var args = Environment.GetCommandLineArgs().Skip(1);
 			var parser = new Parser((ParserSettings with) =>
 			{
 				// Case-insensitive so that "--SkipPort" and "--skipport" both bind to the same
@@ -85,18 +84,18 @@ namespace PullingCollect
 		{
 			// Only the first error decides whether this is a help or version request; later errors
 			// are not checked for that.
-			bool contains_non_help = true;
+			bool is_first_error = true;
 			var sb = new StringBuilder();
 
 			foreach (var err in errors)
 			{
-				if (contains_non_help)
+				if (is_first_error)
 				{
 					// A help or version request is reported by the parser as an error, so nothing
 					// is logged as a failure in that case.
 					if (err.Tag == ErrorType.HelpRequestedError || err.Tag == ErrorType.HelpVerbRequestedError || err.Tag == ErrorType.VersionRequestedError) { return; }
 
-					contains_non_help = false;
+					is_first_error = false;
 				}
 
 				// Missing required options get a readable message with the option name; other

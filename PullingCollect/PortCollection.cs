@@ -55,23 +55,23 @@ namespace PullingCollect
 
 		private void Open(SerialPortInfo info, BluetoothSerialPortInfo bluetoothInfo)
 		{
-			var portInfo = AddOrGetKnownSerialPort(in info);
+			var knownPort = AddOrGetKnownSerialPort(in info);
 			SerialPort serialPort = null;
 			try
 			{
 				// An already open port is left alone; CanReopen blocks a retry within ReopenDelay
 				// after the last open, close or failed open.
 				if (openPorts.ContainsKey(info)) { return; }
-				if (!portInfo.CanReopen) { return; }
+				if (!knownPort.CanReopen) { return; }
 
-				serialPort = portInfo.CreateSerialPort();
+				serialPort = knownPort.CreateSerialPort();
 				MainForm.AddLog($"{PaddedPortName(serialPort)}: opening");
 				serialPort.Open();
 
-				portInfo.HandleSuccessfulPortOpen(serialPort);
-				portInfo.LatestBluetoothSerialPortInfo = bluetoothInfo;
+				knownPort.HandleSuccessfulPortOpen(serialPort);
+				knownPort.LatestBluetoothSerialPortInfo = bluetoothInfo;
 
-				var serialPortReader = SerialPortReader.StartNew(this, portInfo, serialPort);
+				var serialPortReader = SerialPortReader.StartNew(this, knownPort, serialPort);
 				// If another thread registered a reader for this port in the meantime, the new
 				// reader is closed so only one reader per port stays in openPorts.
 				if (!openPorts.TryAdd(info, serialPortReader))
@@ -83,7 +83,7 @@ namespace PullingCollect
 			{
 				// A failed open also starts the reopen delay, so a broken port is retried at most
 				// every ten seconds.
-				portInfo.SetLastOpenOrCloseTime();
+				knownPort.SetLastOpenOrCloseTime();
 				MainForm.AddLog($"{PaddedPortName(in info)}: open failed: {ex.Message}", ex);
 				try
 				{
@@ -117,13 +117,13 @@ namespace PullingCollect
 			try
 			{
 				var info = reader.Info;
-				var portInfo = AddOrGetKnownSerialPort(in info);
-				portInfo.SetLastOpenOrCloseTime();
+				var knownPort = AddOrGetKnownSerialPort(in info);
+				knownPort.SetLastOpenOrCloseTime();
 				// MaxValue makes the elapsed-time check in ClosePortsBlockedForTooLong negative,
 				// so a closed port is never seen as silent.
-				portInfo.LastDataReceivedTime = KnownSerialPort.InvalidLastDataReceivedTime;
-				openPorts.TryRemove(portInfo.Info, out _);
-				ComReaderModule.ClosedSerialPorts.Enqueue(portInfo.Info);
+				knownPort.LastDataReceivedTime = KnownSerialPort.InvalidLastDataReceivedTime;
+				openPorts.TryRemove(knownPort.Info, out _);
+				ComReaderModule.ClosedSerialPorts.Enqueue(knownPort.Info);
 			}
 			catch (Exception ex)
 			{

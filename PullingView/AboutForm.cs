@@ -21,8 +21,8 @@ namespace PullingView
             var rawVer = PullingErrorReport.GetRawVersionString();
             // Each "(" starts a new line, with the preceding space removed: "1.2.3 (abc)" becomes
             // "1.2.3\n(abc)".
-            var asm = rawVer.Replace(" (", "(").Replace("(", "\n(");
-            versionLabel.Text = $"PullingView v{asm}";
+            var versionText = rawVer.Replace(" (", "(").Replace("(", "\n(");
+            versionLabel.Text = $"PullingView v{versionText}";
         }
     }
 }

@@ -27,14 +27,14 @@ namespace PullingView
         public static void Parse(out CommandLineOptions options, out Error[] errors)
         {
             // Case-insensitive, so "--NoRestart" matches the same switch as "--norestart".
-            var switchCaseInsensitivity = new Parser(with => with.CaseSensitive = false);
+            var parser = new Parser(with => with.CaseSensitive = false);
             CommandLineOptions tmpOpt = null;
             Error[] tmpErr = null;
 
 	        string[] args = System.Environment.GetCommandLineArgs();
 
             // GetCommandLineArgs puts the executable path first, so it is skipped before parsing.
-            switchCaseInsensitivity.ParseArguments<CommandLineOptions>(args.Skip(1))
+            parser.ParseArguments<CommandLineOptions>(args.Skip(1))
                 .WithParsed(opt => tmpOpt = opt)
                 .WithNotParsed(err => tmpErr = err.ToArray());
 
@@ -46,18 +46,18 @@ namespace PullingView
         {
             // Only the first error is checked for a help or version request; if it is one, nothing
             // is logged at all.
-            bool helpRequested = true;
+            bool isFirstError = true;
             var sb = new System.Text.StringBuilder();
             foreach (var error in errors)
             {
-                if (helpRequested)
+                if (isFirstError)
                 {
                     if (error.Tag == ErrorType.VersionRequestedError || error.Tag == ErrorType.HelpRequestedError || error.Tag == ErrorType.HelpVerbRequestedError)
                     {
                         // We do not want to report normal parsing issues
                         return;
                     }
-                    helpRequested = false;
+                    isFirstError = false;
                 }
 
                 if (error is MissingRequiredOptionError m)

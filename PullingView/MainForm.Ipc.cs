@@ -22,7 +22,7 @@ namespace PullingView
 
         #region Helpers
 
-        internal static string cn(Control ctrl) => ctrl.Visible ? ctrl.Text : null;
+        internal static string TextIfVisible(Control ctrl) => ctrl.Visible ? ctrl.Text : null;
 
         #endregion
 

@@ -479,11 +479,11 @@ public partial class MainForm : Form
 
         foreach (var i in Enumerable.Range(0, normalMinLength))
         {
-            // The tilts are combined as the length of the (x, y) vector, in degrees despite the
-            // variable name; e.g. x = 0.3 and y = 0.4 give 0.5.
-            var inclinoCompositeRad = Math.Sqrt(Math.Pow(inclinoXNormal[i], 2) + Math.Pow(inclinoYNormal[i], 2)); // Deg
+            // The tilts are combined as the length of the (x, y) vector; e.g. x = 0.3 and y = 0.4
+            // give 0.5.
+            var inclinoCompositeDeg = Math.Sqrt(Math.Pow(inclinoXNormal[i], 2) + Math.Pow(inclinoYNormal[i], 2)); // Deg
 
-            inclino_list.Add(new ForceInclino(FNow[i], (float)inclinoCompositeRad));
+            inclino_list.Add(new ForceInclino(FNow[i], (float)inclinoCompositeDeg));
         }
 
         return inclino_list;
@@ -606,10 +606,10 @@ public partial class MainForm : Form
         }
         else
         {
-            var nonZeroTextBoxValue = NumberFormatter.Format((float)metaValue.Value, 2);
-            if (tb.Text != nonZeroTextBoxValue)
+            var textBoxValue = NumberFormatter.Format((float)metaValue.Value, 2);
+            if (tb.Text != textBoxValue)
             {
-                tb.Text = nonZeroTextBoxValue;
+                tb.Text = textBoxValue;
             }
         }
     }
@@ -674,19 +674,19 @@ public partial class MainForm : Form
         ignoreTextChanged = false;
     }
 
-    public void showFiDataList(List<ForceInclino> doc)
+    public void showFiDataList(List<ForceInclino> fiDataList)
     {
-        var filesstr = "";
-        foreach (var fi in doc)
+        var dataText = "";
+        foreach (var fi in fiDataList)
         {
             var incline = NumberFormatter.Format(fi.InclinoDeg, 3);
             var force = NumberFormatter.Format(Util.KgToN(fi.ForceKg), 0);
             // Each line is put in front of the text so far, so the last sample is shown at the
             // top.
-            filesstr = string.Format("{0,8}N {1,12}°\r\n", force, incline) + filesstr;
+            dataText = string.Format("{0,8}N {1,12}°\r\n", force, incline) + dataText;
         }
 
-        tbData.Text = filesstr;
+        tbData.Text = dataText;
     }
 
     public void showElastoDataList(List<ForceElasto> elastoDataList)
@@ -697,7 +697,7 @@ public partial class MainForm : Form
             return;
         }
 
-        var filesstr = "";
+        var dataText = "";
         // Sorting ascending by force and then prepending lists the largest force first. This sorts
         // the caller's list in place.
         elastoDataList.Sort((x, y) => Math.Sign(x.ForceKg - y.ForceKg));
@@ -705,10 +705,10 @@ public partial class MainForm : Form
         {
             var elasto = NumberFormatter.Format(e.ElastoPerMille, 3);
             var force = NumberFormatter.Format(Util.KgToN(e.ForceKg), 0);
-            filesstr = string.Format("{0,8}N {1,12}\r\n", force, elasto) + filesstr;
+            dataText = string.Format("{0,8}N {1,12}\r\n", force, elasto) + dataText;
         }
 
-        tbData.Text = filesstr;
+        tbData.Text = dataText;
     }
 
     private void ClearDataTextBox()
