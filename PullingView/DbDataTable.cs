@@ -107,8 +107,7 @@ CREATE TABLE IF NOT EXISTS ""data"" (
                 {
                     while (r.Read())
                     {
-                        var data_item = r.GetString(0);
-                        yield return data_item;
+                        yield return r.GetString(0);
                     }
                 }
             }
@@ -122,7 +121,7 @@ CREATE TABLE IF NOT EXISTS ""data"" (
                 command.CommandText = "DELETE FROM data;";
 
                 SqliteLogging.Log(command);
-                var affected = command.ExecuteNonQuery();
+                command.ExecuteNonQuery();
             }
         }
 

@@ -129,7 +129,7 @@ namespace PullingView
         private void InitializeTreeSpecies()
         {
             cbSpecies.Items.Clear();
-            cbSpecies.Items.AddRange(TreeSpecies.Select(species => (object)species.name).ToArray());
+            cbSpecies.Items.AddRange(TreeSpecies.Select(species => species.name).ToArray());
         }
 
         private void cbSpecies_SelectedIndexChanged(object sender, EventArgs e)

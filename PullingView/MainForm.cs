@@ -400,9 +400,7 @@ public partial class MainForm : Form
 
                 if (j?.GetPropertyValue(inclino_key)?.GetPropertyValue("raw") is JToken inclinoKeyRawVal)
                 {
-                    var rawString = j[inclino_key]["raw"].Value<string>();
-
-                    if (parseRawInclino(rawString, out var inclino, out var isV2))
+                    if (parseRawInclino(inclinoKeyRawVal.Value<string>(), out var inclino, out var isV2))
                     {
                         inclinoRawDataList.Add((forceN, inclino.Item1, inclino.Item2));
                         inclinoRawCntlIsV2 |= isV2;
@@ -629,8 +627,7 @@ public partial class MainForm : Form
                 first2Bytes = reader.ReadBytes(2);
             }
 
-            var hasVersionBytes = first2Bytes[0] == 0 && first2Bytes[1] == 1;
-            return hasVersionBytes;
+            return first2Bytes[0] == 0 && first2Bytes[1] == 1;
         }
         catch
         {
